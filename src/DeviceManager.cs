@@ -11,7 +11,7 @@ namespace ElmeTro
     {
         static int m_sn = 1;
         /// <summary>
-        /// Shared by all instances and keyed by MAC address; entries are only ever added.
+        /// Shared by all instances and keyed by MAC address; entries are added or replaced, never removed.
         /// </summary>
         public static Dictionary<string, SeanyDeviceData> m_devices = new Dictionary<string, SeanyDeviceData>();
 
@@ -46,9 +46,7 @@ namespace ElmeTro
             found.ver = ver;
             found.cap = cap;
             found.hasReport = 0;
-            // Dictionary.Add throws on a duplicate MAC, so a device already recorded makes this
-            // call fail; in the constructor that exception is swallowed by the empty catch.
-            m_devices.Add(found.mac, found);
+            m_devices[found.mac] = found;
         }
 
         private class StrRet
@@ -148,8 +146,8 @@ namespace ElmeTro
         }
 
         /// <summary>
-        /// Runs discovery synchronously, so constructing this object blocks for up to about 100 ms
-        /// per IPv4 address of the host.
+        /// Runs discovery synchronously, so constructing this object blocks, for each IPv4 address
+        /// of the host, until no reply has come for 100 ms.
         /// </summary>
         public DeviceManager()
         {
@@ -165,7 +163,7 @@ namespace ElmeTro
                     IPEndPoint bindEp = new IPEndPoint(ip, 0);
                     sendSocket.Bind(bindEp);
 
-                    IPAddress broadcast = IPAddress.Parse("255.255.255.255");
+                    IPAddress broadcast = IPAddress.Parse(Environment.GetEnvironmentVariable("ELMETRO_BROADCAST") ?? "255.255.255.255");
                     string ask = string.Format("req_search:sn={0:D}", Convert.ToInt32(m_sn));
 
                     byte[] sendbuf = Encoding.ASCII.GetBytes(ask);
@@ -192,21 +190,19 @@ namespace ElmeTro
                     IPEndPoint localep = new IPEndPoint(ip, port);
                     udpc = new UdpClient(localep);
                     udpc.Client.ReceiveTimeout = 100;
-                    IAsyncResult result = udpc.BeginReceive(null, null);
-                    // Waits at most 100 ms for one reply per interface; only the first datagram
-                    // received is parsed, and any later replies are not read before the client is
-                    // closed.
-                    result.AsyncWaitHandle.WaitOne(100);
-                    if (result.IsCompleted)
+                    // Reads replies until none comes within the 100 ms receive timeout, which throws
+                    // and ends the loop; each reply is parsed, and the client is closed in every case.
+                    // The receive is synchronous: a callback-based wait can miss replies while the
+                    // thread pool is busy.
+                    try
                     {
-                        try
+                        while (true)
                         {
                             IPEndPoint remoteep = null;
-                            byte[] Rbuffer = udpc.EndReceive(result, ref remoteep);
+                            byte[] Rbuffer = udpc.Receive(ref remoteep);
                             int bytes = Rbuffer.Length;
 
-                            // An empty datagram skips parsing, but the finally block still closes
-                            // the client before the loop moves to the next address.
+                            // An empty datagram skips parsing, and the next reply is read.
                             if (bytes == 0)
                                 continue;
 
@@ -218,13 +214,13 @@ namespace ElmeTro
                                 recvep.Address + " on port number " + recvep.Port);
                             onDiscoverResponse(recvep.Address.ToString(), strRecv);
                         }
-                        catch (Exception)
-                        {
-                        }
-                        finally
-                        {
-                            udpc.Close();
-                        }
+                    }
+                    catch (Exception)
+                    {
+                    }
+                    finally
+                    {
+                        udpc.Close();
                     }
                 }
             }

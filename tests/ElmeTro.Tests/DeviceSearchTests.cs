@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using DeviceStub;
 using Xunit;
 
@@ -30,6 +32,20 @@ namespace ElmeTro.Tests
             DeviceManager.SeanyDeviceData second = DeviceManager.m_devices["00:11:22:33:44:66"];
             Assert.Equal(new[] { "127.0.0.1", "1.2", "io8" }, new[] { first.ip, first.ver, first.cap });
             Assert.Equal(new[] { "127.0.0.1", "2.0", "io16" }, new[] { second.ip, second.ver, second.cap });
+        }
+
+        [Fact]
+        public void SearchThatNoDeviceAnswersFreesItsPort()
+        {
+            using (UdpClient device = new UdpClient(new IPEndPoint(IPAddress.Loopback, 25000)))
+            {
+                device.Client.ReceiveTimeout = 1000;
+                new DeviceManager();
+
+                IPEndPoint from = null;
+                device.Receive(ref from);
+                new UdpClient(from).Close();
+            }
         }
 
         [Fact]

@@ -164,7 +164,7 @@ namespace ElmeTro
                     sendSocket.Bind(bindEp);
 
                     IPAddress broadcast = IPAddress.Parse(Environment.GetEnvironmentVariable("ELMETRO_BROADCAST") ?? "255.255.255.255");
-                    string ask = string.Format("req_search:sn={0:D}", Convert.ToInt32(m_sn));
+                    string ask = string.Format("req_search:sn={0:D}", m_sn);
 
                     byte[] sendbuf = Encoding.ASCII.GetBytes(ask);
                     IPEndPoint ep = new IPEndPoint(broadcast, 25000);

@@ -209,10 +209,9 @@ namespace ElmeTro
                             string strRecv = Encoding.Default.GetString(Rbuffer, 0, bytes);
                             Console.WriteLine("recv = " + strRecv);
 
-                            IPEndPoint recvep = remoteep;
                             Console.WriteLine("Found Device " +
-                                recvep.Address + " on port number " + recvep.Port);
-                            onDiscoverResponse(recvep.Address.ToString(), strRecv);
+                                remoteep.Address + " on port number " + remoteep.Port);
+                            onDiscoverResponse(remoteep.Address.ToString(), strRecv);
                         }
                     }
                     catch (Exception)
